@@ -14,7 +14,9 @@ static class Program
     [STAThread]
     static void Main()
     {
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new Shell());
@@ -136,13 +138,13 @@ sealed class Shell : Form
             }
             wv.CoreWebView2.Navigate(url);
         };
-        form.Show(this); // 父子归属，定位见下方 Shown
         form.Shown += (_, _) =>
         {
             form.Size = size;
             form.Left = Left + (Width - form.Width) / 2;
             form.Top = Top + (Height - form.Height) / 2;
         };
+        form.Show(this); // 父子归属，定位见上方 Shown
         // 用默认环境初始化
         wv.EnsureCoreWebView2Async(null, null);
     }
@@ -228,13 +230,13 @@ sealed class Shell : Form
                 int total = 0;
                 while (total < buf.Length)
                 {
-                    var r = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total));
+                    var r = await stream.ReadAsync(buf, total, buf.Length - total);
                     if (r <= 0) break;
                     total += r;
                     sb.Append(Encoding.ASCII.GetString(buf, total - r, r));
                     if (sb.ToString().Contains("\r\n\r\n")) break;
                 }
-                var headLine = sb.ToString().Split("\r\n")[0].Split(' ');
+                var headLine = sb.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
                 if (headLine.Length < 2) return;
                 var target = headLine[1];
                 var qIdx = target.IndexOf('?');
@@ -248,8 +250,8 @@ sealed class Shell : Form
                            $"Content-Length: {bytes.Length}\r\n" +
                            "Access-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
                 var hb = Encoding.ASCII.GetBytes(head);
-                await stream.WriteAsync(hb);
-                await stream.WriteAsync(bytes);
+                await stream.WriteAsync(hb, 0, hb.Length);
+                await stream.WriteAsync(bytes, 0, bytes.Length);
                 await stream.FlushAsync();
             }
         }
@@ -259,7 +261,7 @@ sealed class Shell : Form
     static Dictionary<string, string> ParseQuery(string q)
     {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var kv in q.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var kv in q.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var i = kv.IndexOf('=');
             if (i < 0) d[Uri.UnescapeDataString(kv)] = "";
@@ -297,7 +299,7 @@ sealed class Shell : Form
     }
 
     // /host/* 的回应纯文本，调用方只关心成败；错误经 InvokeUi 抛出后由 Route 的 catch 统一吞掉并返回 "ERR <原因>"。
-    string InvokeUi(Func<string> fn) => Invoke(fn);
+    string InvokeUi(Func<string> fn) => (string)Invoke(fn);
 
     string ChooseDirectory()
     {
@@ -396,7 +398,7 @@ sealed class Shell : Form
         {
             try { _tcp?.Stop(); } catch { }
             if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
-            if (_engine is { HasExited: false }) { try { _engine.Kill(entireProcessTree: true); } catch { } }
+            if (_engine is { HasExited: false }) { try { _engine.Kill(); } catch { } }
         }
         base.Dispose(disposing);
     }

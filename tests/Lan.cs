@@ -24,7 +24,8 @@ sealed class Lan : IDisposable
         _proc = Process.Start(psi)!;
         _proc.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
         _proc.BeginOutputReadLine();
-        Until(() => Engine("lan").Result.Contains("\"ok\":true"));
+        try { Until(() => Engine("lan").Result.Contains("\"ok\":true")); }
+        catch { Dispose(); throw; }
     }
 
     public string Output { get { lock (_out) return _out.ToString(); } }

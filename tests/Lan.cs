@@ -41,7 +41,11 @@ sealed class Lan : IDisposable
 
     public static void Until(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !Try(done); i++) Thread.Sleep(200);
+        for (var i = 0; i < 100; i++)
+        {
+            if (Try(done)) return;
+            Thread.Sleep(200);
+        }
         Assert.True(done());
     }
 

@@ -11,8 +11,8 @@ public class ShellTests
         using var lan = new Lan("--theme=dark");
         Assert.Equal("ok", await Host("/host/ping"));
         Assert.Equal("", await Host("/host/nothing"));
-        var main = Window("^LAN$");
-        Assert.Equal((1180, 790), (Geometry(main).W, Geometry(main).H));
+        var (_, _, width, height) = Geometry(Window("^LAN$"));
+        Assert.Equal((1180, 790), (width, height));
         Assert.EndsWith("/ui/renderer/index.html?token=lan&win=main&theme=dark", X("getwindowname", Window("index\\.html")));
         Assert.Equal("ok", await Host("/host/quit"));
         Assert.True(lan.Exited(10000));
@@ -42,7 +42,8 @@ public class ShellTests
         Assert.Equal("ok", await Host("/host/window"));
         var settings = Window("settings\\.html");
         Assert.EndsWith("/ui/renderer/settings.html?token=lan&win=settings", X("getwindowname", settings));
-        Assert.Equal((660, 720), (Geometry(settings).W, Geometry(settings).H));
+        (_, _, var width, var height) = Geometry(settings);
+        Assert.Equal((660, 720), (width, height));
     }
 
     [Fact]

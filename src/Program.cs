@@ -236,8 +236,12 @@ sealed class Shell : Form
                     sb.Append(Encoding.ASCII.GetString(buf, total - r, r));
                     if (sb.ToString().Contains("\r\n\r\n")) break;
                 }
-                var headLine = sb.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+                var lines = sb.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
+                var headLine = lines[0].Split(' ');
                 if (headLine.Length < 2) return;
+                // 只答本应用的页面（file:// 页的 Origin 为 null，fetch 为 cors）与本机程序；浏览器里别的网页的请求一律不答
+                if (lines.Any(l => l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase) && l.Substring(7).Trim() != "null"
+                                || l.StartsWith("Sec-Fetch-Mode:", StringComparison.OrdinalIgnoreCase) && l.Substring(15).Trim() != "cors")) return;
                 var target = headLine[1];
                 var qIdx = target.IndexOf('?');
                 var path = qIdx >= 0 ? target[..qIdx] : target;
@@ -248,7 +252,7 @@ sealed class Shell : Form
                 var head = "HTTP/1.1 200 OK\r\n" +
                            "Content-Type: text/plain; charset=utf-8\r\n" +
                            $"Content-Length: {bytes.Length}\r\n" +
-                           "Access-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
+                           "Access-Control-Allow-Origin: null\r\nConnection: close\r\n\r\n";
                 var hb = Encoding.ASCII.GetBytes(head);
                 await stream.WriteAsync(hb, 0, hb.Length);
                 await stream.WriteAsync(bytes, 0, bytes.Length);

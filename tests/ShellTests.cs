@@ -87,6 +87,18 @@ public class ShellTests
         Assert.Equal("下载 a b+c", await Host("/host/clipboardRead"));
         Assert.Equal("ok", await Host("/host/clipboardWrite?text="));
         Assert.Equal("下载 a b+c", await Host("/host/clipboardRead"));
+
+        // the app's pages (file://, so Origin null) are answered; another site's page in a browser is not, by fetch or by image
+        using var browser = new HttpClient();
+        async Task<string> From(string header, string value, string pathAndQuery)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:37653" + pathAndQuery) { Headers = { { header, value } } };
+            return await (await browser.SendAsync(request)).Content.ReadAsStringAsync();
+        }
+        Assert.Equal("下载 a b+c", await From("Origin", "null", "/host/clipboardRead"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => From("Origin", "http://example.com", "/host/clipboardRead"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => From("Sec-Fetch-Mode", "no-cors", "/host/clipboardWrite?text=x"));
+        Assert.Equal("下载 a b+c", await Host("/host/clipboardRead"));
     }
 
     [Fact]

@@ -134,7 +134,7 @@ sealed class Shell : Form
         {
             if (!string.IsNullOrEmpty(prefill))
             {
-                wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($"window.__PREFILL__ = {prefill};");
+                wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($"window.__PREFILL__ = JSON.parse(decodeURIComponent(\"{Uri.EscapeDataString(prefill)}\"));");
             }
             wv.CoreWebView2.Navigate(url);
         };

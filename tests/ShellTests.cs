@@ -36,7 +36,7 @@ public class ShellTests
         var main = Geometry(Window("^LAN$"));
         Assert.Equal("ok", await Host("/host/window?page=quality.html&prefill=" + Uri.EscapeDataString("{\"url\":\"x\"}")));
         var quality = Window("quality\\.html");
-        Assert.EndsWith("/ui/renderer/quality.html?token=lan&win=quality window.__PREFILL__ = {\"url\":\"x\"};", X("getwindowname", quality));
+        Assert.EndsWith("/ui/renderer/quality.html?token=lan&win=quality window.__PREFILL__ = JSON.parse(decodeURIComponent(\"%7B%22url%22%3A%22x%22%7D\"));", X("getwindowname", quality));
         Assert.Equal((main.X + 300, main.Y + 85, 580, 620), Geometry(quality));
 
         Assert.Equal("ok", await Host("/host/window"));

@@ -110,7 +110,7 @@ sealed class Shell : Form
     // 子窗为独立弹窗（settings/progress/newdownload/quality/purchase 等）
     void OpenPage(string page, string? prefill)
     {
-        var url = $"{new Uri(Path.Combine(_uiRoot, "renderer", page)).AbsoluteUri}?token=lan&win={Path.GetFileNameWithoutExtension(page)}";
+        var url = $"{new Uri(Path.Combine(_uiRoot, "renderer", Path.GetFileName(page))).AbsoluteUri}?token=lan&win={Path.GetFileNameWithoutExtension(page)}";
         Size size = page switch
         {
             "settings.html" => new Size(660, 720),

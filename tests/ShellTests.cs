@@ -44,6 +44,10 @@ public class ShellTests
         Assert.EndsWith("/ui/renderer/settings.html?token=lan&win=settings", X("getwindowname", settings));
         (_, _, var width, var height) = Geometry(settings);
         Assert.Equal((660, 720), (width, height));
+
+        // a page is always one of ui/renderer's
+        Assert.Equal("ok", await Host("/host/window?page=/progress.html"));
+        Assert.EndsWith("/ui/renderer/progress.html?token=lan&win=progress", X("getwindowname", Window("progress\\.html")));
     }
 
     [Fact]

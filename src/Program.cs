@@ -57,7 +57,7 @@ sealed class Shell : Form
         var logo = Path.Combine(_uiRoot, "renderer", "logo.png");
         if (File.Exists(logo))
         {
-            try { using var s = File.OpenRead(logo); Icon = Icon.FromHandle(new Bitmap(s).GetHicon()); }
+            try { using var s = File.OpenRead(logo); using var bmp = new Bitmap(s); Icon = Icon.FromHandle(bmp.GetHicon()); }
             catch { /* 图标失败不影响 */ }
         }
         BuildTray();
@@ -203,7 +203,11 @@ sealed class Shell : Form
             _tcp = new TcpListener(IPAddress.Loopback, HostPort);
             _tcp.Start();
         }
-        catch { return; }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"启动宿主服务失败：{ex.Message}", "LAN", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         _ = Task.Run(AcceptLoopAsync);
     }
 
@@ -373,7 +377,7 @@ sealed class Shell : Form
     void BuildTray()
     {
         Icon? ico = null;
-        try { using var s = File.OpenRead(Path.Combine(_uiRoot, "renderer", "tray.png")); ico = Icon.FromHandle(new Bitmap(s).GetHicon()); }
+        try { using var s = File.OpenRead(Path.Combine(_uiRoot, "renderer", "tray.png")); using var bmp = new Bitmap(s); ico = Icon.FromHandle(bmp.GetHicon()); }
         catch { ico = SystemIcons.Application; }
 
         _tray = new NotifyIcon { Icon = ico, Text = "LAN", Visible = true };

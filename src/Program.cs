@@ -371,7 +371,7 @@ sealed class Shell : Form
 
     static string Do(Action a) { a(); return "ok"; }
 
-    string Quit() { _quitting = true; Invoke(new Action(Close)); return "ok"; }
+    string Quit() { _quitting = true; BeginInvoke(new Action(Close)); return "ok"; }
 
     // ────────── 托盘 ──────────
     void BuildTray()

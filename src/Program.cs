@@ -158,8 +158,7 @@ sealed class Shell : Form
     // ────────── 引擎生命周期 ──────────
     async Task StartEngineAsync()
     {
-        var exists = File.Exists(_engineExe);
-        if (exists && !await IsEngineUpAsync())
+        if (File.Exists(_engineExe) && !await IsEngineUpAsync())
         {
             try
             {
@@ -218,7 +217,7 @@ sealed class Shell : Form
             TcpClient client;
             try { client = await _tcp.AcceptTcpClientAsync(); }
             catch { break; }
-            _ = Task.Run(async () => await ServeAsync(client));
+            _ = Task.Run(() => ServeAsync(client));
         }
     }
 
